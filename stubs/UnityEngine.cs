@@ -11,7 +11,7 @@ namespace UnityEngine
     public class Object
     {
         // Every live object, as the engine keeps them
-        private static readonly List<Object> _live = new();
+        internal static readonly List<Object> _live = new();
 
         public virtual string name { get; set; } = "";
 
@@ -34,13 +34,11 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             _live.OfType<T>().Where(o => o is GameObject go ? go.activeInHierarchy : o is Component c && c.gameObject.activeInHierarchy).ToArray();
-
-        internal static T[] _All<T>() => _live.OfType<T>().ToArray();
     }
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object._All<T>();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object._live.OfType<T>().ToArray();
     }
 
     public sealed class GameObject : Object
