@@ -31,6 +31,8 @@ namespace DofusModFix
         private static readonly Dictionary<string, float> _moveTrackTotalDist = new();
         private static int _moveTrackSamples;
         private static string _confirmedOwnPlayerId = "";
+        // Parties des autres joueurs éteintes par le mod, seules rallumées au retour
+        private static readonly HashSet<Component> _hiddenPlayerParts = new();
 
         // ── TacticalMode ──
         private static volatile bool _tacticalEnabled;

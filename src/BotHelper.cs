@@ -71,9 +71,9 @@ namespace DofusModFix
                 string pid = n.Substring("entity_character_".Length);
                 if (pid.Contains("for_ui") || pid.Contains("Timeline") || pid.StartsWith("-") || pid.Length <= 5) continue;
                 if (pid == own) continue;
-                foreach (var r in go.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
-                foreach (var c in go.GetComponentsInChildren<Collider>(true)) c.enabled = false;
-                foreach (var c in go.GetComponentsInChildren<Collider2D>(true)) c.enabled = false;
+                foreach (var r in go.GetComponentsInChildren<Renderer>(true)) if (r.enabled) { r.enabled = false; _hiddenPlayerParts.Add(r); }
+                foreach (var c in go.GetComponentsInChildren<Collider>(true)) if (c.enabled) { c.enabled = false; _hiddenPlayerParts.Add(c); }
+                foreach (var c in go.GetComponentsInChildren<Collider2D>(true)) if (c.enabled) { c.enabled = false; _hiddenPlayerParts.Add(c); }
             }
         }
 
@@ -82,10 +82,11 @@ namespace DofusModFix
             foreach (var go in GetGameObjectsCached())
             {
                 if (go == null || !go.name.StartsWith("entity_character_")) continue;
-                foreach (var r in go.GetComponentsInChildren<Renderer>(true)) r.enabled = true;
-                foreach (var c in go.GetComponentsInChildren<Collider>(true)) c.enabled = true;
-                foreach (var c in go.GetComponentsInChildren<Collider2D>(true)) c.enabled = true;
+                foreach (var r in go.GetComponentsInChildren<Renderer>(true)) if (_hiddenPlayerParts.Remove(r)) r.enabled = true;
+                foreach (var c in go.GetComponentsInChildren<Collider>(true)) if (_hiddenPlayerParts.Remove(c)) c.enabled = true;
+                foreach (var c in go.GetComponentsInChildren<Collider2D>(true)) if (_hiddenPlayerParts.Remove(c)) c.enabled = true;
             }
+            _hiddenPlayerParts.Clear();
         }
 
         /// <summary>
@@ -275,9 +276,8 @@ namespace DofusModFix
 
                 if (inKnownArea)
                 {
-                    // Dans l'aire des cases connues → révéler pour toujours
-                    rend.enabled = true;
-                    _tacticalHiddenRenderers.Remove(rend);
+                    // Dans l'aire des cases connues → révéler pour toujours ce qu'on a masqué
+                    if (_tacticalHiddenRenderers.Remove(rend)) rend.enabled = true;
                     _tacticalRevealed.Add(rend);
                     revealedThisTick++;
                 }
@@ -397,8 +397,8 @@ namespace DofusModFix
                         }
                         if (floorChild != null) {
                             var fMR = floorChild.GetComponent<MeshRenderer>();
-                            if (fMR?.material != null) {
-                                var fcol = fMR.material.color;
+                            if (fMR?.sharedMaterial != null) {
+                                var fcol = fMR.sharedMaterial.color;
                                 sb.Append(",\"fr\":").Append(fcol.r.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
                                 sb.Append(",\"fg\":").Append(fcol.g.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
                                 sb.Append(",\"fb\":").Append(fcol.b.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
@@ -454,14 +454,14 @@ namespace DofusModFix
                     { int ri = 0;
                       foreach (var r2 in go.GetComponentsInChildren<Renderer>())
                       {
-                          if (r2?.material == null) continue;
+                          if (r2?.sharedMaterial == null) continue;
                           if (ri > 0) sb.Append(",");
                           ri++;
                           sb.Append("{\"go\":\"").Append(r2.gameObject.name.Replace("\"","'")).Append("\"");
                           sb.Append(",\"t\":\"").Append(r2.GetType().Name).Append("\"");
-                          sb.Append(",\"mat\":\"").Append((r2.material.name ?? "?").Replace("\"","'")).Append("\"");
-                          sb.Append(",\"sh\":\"").Append((r2.material.shader?.name ?? "?").Replace("\"","'")).Append("\"");
-                          var c = r2.material.color;
+                          sb.Append(",\"mat\":\"").Append((r2.sharedMaterial.name ?? "?").Replace("\"","'")).Append("\"");
+                          sb.Append(",\"sh\":\"").Append((r2.sharedMaterial.shader?.name ?? "?").Replace("\"","'")).Append("\"");
+                          var c = r2.sharedMaterial.color;
                           sb.Append(",\"c\":[").Append(c.r.ToString("F3", System.Globalization.CultureInfo.InvariantCulture))
                             .Append(",").Append(c.g.ToString("F3", System.Globalization.CultureInfo.InvariantCulture))
                             .Append(",").Append(c.b.ToString("F3", System.Globalization.CultureInfo.InvariantCulture))
@@ -472,8 +472,8 @@ namespace DofusModFix
                           {
                               try
                               {
-                                  if (!r2.material.HasProperty(prop)) continue;
-                                  var propColor = r2.material.GetColor(prop);
+                                  if (!r2.sharedMaterial.HasProperty(prop)) continue;
+                                  var propColor = r2.sharedMaterial.GetColor(prop);
                                   if (!firstProp) sb.Append(",");
                                   firstProp = false;
                                   sb.Append("\"").Append(prop).Append("\":[")
@@ -488,8 +488,8 @@ namespace DofusModFix
                           {
                               try
                               {
-                                  if (!r2.material.HasProperty(prop)) continue;
-                                  float v = r2.material.GetFloat(prop);
+                                  if (!r2.sharedMaterial.HasProperty(prop)) continue;
+                                  float v = r2.sharedMaterial.GetFloat(prop);
                                   if (!firstProp) sb.Append(",");
                                   firstProp = false;
                                   sb.Append("\"").Append(prop).Append("\":")
@@ -499,7 +499,7 @@ namespace DofusModFix
                           }
                           try
                           {
-                              var keywords = r2.material.shaderKeywords;
+                              var keywords = r2.sharedMaterial.shaderKeywords;
                               if (keywords != null && keywords.Length > 0)
                               {
                                   if (!firstProp) sb.Append(",");
@@ -586,6 +586,7 @@ namespace DofusModFix
                 }
                 catch
                 {
+                    _httpListener?.Close();
                     _httpListener = null;
                     if (attempt == 9)
                     {

@@ -42,6 +42,8 @@ public sealed class BotHelperTests : IDisposable
     {
         var own = Character("100000001");
         var other = Character("100000002");
+        var portrait = Character("100000003_for_ui").GetComponentsInChildren<Renderer>(true)[0];
+        portrait.enabled = false;
         Assert.Equal("OK", Get("/hideplayers?enabled=true").body);
 
         Frames(200);
@@ -57,6 +59,7 @@ public sealed class BotHelperTests : IDisposable
 
         Assert.Equal("OK", Get("/hideplayers?enabled=false").body);
         Assert.All(Parts(own).Concat(Parts(other)), Assert.True);
+        Assert.False(portrait.enabled);
     }
 
     [Fact]
@@ -67,6 +70,8 @@ public sealed class BotHelperTests : IDisposable
         var near = Piece("map_piece", 3.2f);
         var past = Piece("map_piece", 3.5f);
         var far = Piece("map_piece", 50);
+        var unlit = Piece("map_piece", 1);
+        unlit.GetComponent<Renderer>().enabled = false;
         var fighters = new[] { Fighter("200000001", -1, _blue), Fighter("200000002", 1, _red) };
         Assert.Equal("OK", Get("/tacticalmode?enabled=true").body);
 
@@ -85,6 +90,7 @@ public sealed class BotHelperTests : IDisposable
         Assert.False(Shown(far));
         Assert.Equal("OK", Get("/tacticalmode?enabled=false").body);
         Assert.True(Shown(past) && Shown(far));
+        Assert.False(Shown(unlit));
     }
 
     [Fact]
@@ -112,7 +118,7 @@ public sealed class BotHelperTests : IDisposable
         new GameObject("Main Camera").AddComponent<Camera>().transform.position = new Vector3(0, 0, -10);
         Fighter("200000001", -1, _blue);
         Fighter("200000002", 1, _red);
-        var tile = Piece("ZoneTile", 0).GetComponent<Renderer>().material;
+        var tile = Piece("ZoneTile", 0).GetComponent<Renderer>().sharedMaterial;
         tile.SetColor("_EmissionColor", _red);
         tile.SetFloat("_Alpha", 0.5f);
         tile.shaderKeywords = new[] { "HIGHLIGHT_ON" };
@@ -120,7 +126,9 @@ public sealed class BotHelperTests : IDisposable
         var (status, path) = Get("/sniffer?enabled=true");
         Assert.Equal(HttpStatusCode.OK, status);
         int before = File.ReadAllLines(path).Length;
+        var materials = Resources.FindObjectsOfTypeAll<Renderer>().Select(r => r.sharedMaterial).ToList();
         Get("/snapshot?myturn=true&slot=2");
+        Assert.Equal(materials, Resources.FindObjectsOfTypeAll<Renderer>().Select(r => r.sharedMaterial));
         var lines = File.ReadAllLines(path);
         Assert.Equal(before + 1, lines.Length);
 
