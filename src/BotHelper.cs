@@ -62,7 +62,6 @@ namespace DofusModFix
         private static void _ApplyHidePlayers()
         {
             if (_confirmedOwnPlayerId == "") return;
-            string own = _confirmedOwnPlayerId;
             foreach (var go in GetGameObjectsCached())
             {
                 if (!go.scene.isLoaded || !go.activeInHierarchy) continue;
@@ -70,7 +69,7 @@ namespace DofusModFix
                 if (!n.StartsWith("entity_character_")) continue;
                 string pid = n.Substring("entity_character_".Length);
                 if (pid.Contains("for_ui") || pid.Contains("Timeline") || pid.StartsWith("-") || pid.Length <= 5) continue;
-                if (pid == own) continue;
+                if (pid == _confirmedOwnPlayerId) continue;
                 foreach (var r in go.GetComponentsInChildren<Renderer>(true)) if (r.enabled) { r.enabled = false; _hiddenPlayerParts.Add(r); }
                 foreach (var c in go.GetComponentsInChildren<Collider>(true)) if (c.enabled) { c.enabled = false; _hiddenPlayerParts.Add(c); }
                 foreach (var c in go.GetComponentsInChildren<Collider2D>(true)) if (c.enabled) { c.enabled = false; _hiddenPlayerParts.Add(c); }
@@ -336,7 +335,7 @@ namespace DofusModFix
             {
                 foreach (var fieldName in _teamColorFieldCandidates)
                 {
-                    var val = BotHelper.SpellBarCapture.GetMember(fe, fieldName);
+                    var val = SpellBarCapture.GetMember(fe, fieldName);
                     if (val is Color c)
                     {
                         if (c.b > 0.5f && c.r < 0.5f) return "ally";   // bleu = ally
@@ -528,9 +527,9 @@ namespace DofusModFix
                 _snifferFile.WriteLine(sb.ToString());
                 _snifferFile.Flush();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                MelonLoader.MelonLogger.Error("[Sniffer] Snapshot: " + ex.Message);
+                MelonLogger.Error("[Sniffer] Snapshot: " + ex.Message);
             }
         }
 
