@@ -55,7 +55,7 @@ static GameObject Make(string name, GameObject? parent, Vector3 position)
 
 static void Render(GameObject go, Color color)
 {
-    go.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard")) { name = go.name + "_mat", color = color };
+    go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = go.name + "_mat", color = color };
 }
 
 static void Body(GameObject character)

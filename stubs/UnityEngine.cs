@@ -140,22 +140,11 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        private bool _ownMaterial;
         public Material[] sharedMaterials { get; set; } = Array.Empty<Material>();
         public Material sharedMaterial
         {
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
-        }
-        // As in Unity, the first read gives this renderer its own copy of the shared material
-        public Material material
-        {
-            get
-            {
-                if (!_ownMaterial && sharedMaterial != null) { sharedMaterial = new Material(sharedMaterial); _ownMaterial = true; }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
         }
         public Bounds bounds => new Bounds(transform.position);
     }
@@ -208,14 +197,6 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public Material(Shader shader) => this.shader = shader;
-
-        public Material(Material source) : this(source.shader)
-        {
-            name = source.name;
-            shaderKeywords = source.shaderKeywords;
-            _colors = new(source._colors);
-            _floats = new(source._floats);
-        }
 
         public bool HasProperty(string property) => _colors.ContainsKey(property) || _floats.ContainsKey(property);
         public Color GetColor(string property) => _colors.TryGetValue(property, out var c) ? c : default;

@@ -200,7 +200,7 @@ public sealed class BotHelperTests : IDisposable
     private static GameObject Piece(string name, float x, Color color = default, GameObject? parent = null)
     {
         var go = Make(name, parent, x);
-        go.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard")) { name = name + "_mat", color = color };
+        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name + "_mat", color = color };
         return go;
     }
 
